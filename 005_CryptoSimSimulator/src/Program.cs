@@ -7,10 +7,10 @@ namespace CryptoSimSimulator
     {
         public static string APP_COMMON_FOLDER = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\WatchPoint\CryptoStopper\";
         /// <summary>
-        /// GetPathRoot returns the drive root with its trailing separator, e.g. "C:\", giving
-        /// "C:\CrytpoSimTestFolder".
+        /// GetPathRoot returns the root of the common application data folder with its trailing
+        /// separator, e.g. "C:\" ("/" on Mono), giving "C:\CrytpoSimTestFolder".
         /// </summary>
-        public static readonly string TEST_FOLDER = Path.GetPathRoot(Environment.SystemDirectory) + @"CrytpoSimTestFolder";
+        public static readonly string TEST_FOLDER = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)) + @"CrytpoSimTestFolder";
         static void Main(string[] args)
         {
             Console.WriteLine("Simulation Started");

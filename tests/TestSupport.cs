@@ -1,0 +1,67 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.ServiceProcess;
+using System.Threading;
+using Xunit;
+
+// The services share pipe names, folders and files: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Security.Tests
+{
+    static class TestSupport
+    {
+        public static readonly string OutputFolder = AppDomain.CurrentDomain.BaseDirectory;
+
+        /// <summary>
+        /// Starts a service as the programs' RunInteractive does.
+        /// </summary>
+        public static void Start(ServiceBase service)
+        {
+            typeof(ServiceBase).GetMethod("OnStart", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, new object[] { new string[] { } });
+        }
+
+        public static void Stop(ServiceBase service)
+        {
+            typeof(ServiceBase).GetMethod("OnStop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, null);
+        }
+
+        public static bool WaitUntil(Func<bool> condition, int seconds = 15)
+        {
+            for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(100))
+            {
+                if (condition())
+                {
+                    return true;
+                }
+            }
+            return condition();
+        }
+
+        /// <summary>
+        /// Starts a program of the output folder under mono.
+        /// </summary>
+        public static Process StartProgram(string exe, string arguments = "")
+        {
+            return Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(OutputFolder, exe) + "\" " + arguments)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+        }
+
+        public static string ReadAllOrEmpty(string path)
+        {
+            try
+            {
+                return File.ReadAllText(path);
+            }
+            catch (IOException)
+            {
+                return "";
+            }
+        }
+    }
+}
