@@ -1,9 +1,12 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Threading;
+using ALRITRA.Utilities;
 using Xunit;
 
 // The services share pipe names, folders and files: one test at a time.
@@ -50,6 +53,24 @@ namespace Security.Tests
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             });
+        }
+
+        /// <summary>
+        /// The portal stand-in on a free port of 127.0.0.1 with a data folder of its own;
+        /// Settings.BASE_URL points at it.
+        /// </summary>
+        public static Process StartPortal(out string dataFolder)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            dataFolder = Path.Combine(Path.GetTempPath(), "portal-" + Guid.NewGuid());
+            Directory.CreateDirectory(dataFolder);
+            Process portal = StartProgram("Portal.exe", "http://127.0.0.1:" + port + "/ " + dataFolder);
+            portal.StandardOutput.ReadLine();
+            Settings.saveSetting("BASE_URL", "http://127.0.0.1:" + port);
+            return portal;
         }
 
         public static string ReadAllOrEmpty(string path)

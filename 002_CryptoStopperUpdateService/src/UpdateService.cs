@@ -1,5 +1,4 @@
 using CryptoStopperUpdateService.APIService;
-using CryptoStopperUpdateService.Helpers;
 using CryptoStopperUpdateService.Models;
 using Microsoft.Win32;
 using Microsoft.Win32.TaskScheduler;
@@ -15,7 +14,7 @@ using System.Security.Principal;
 using System.ServiceProcess;
 using System.Threading.Tasks;
 using System.Timers;
-using WP.Utilities;
+using ALRITRA.Utilities;
 using File = System.IO.File;
 using Timer = System.Timers.Timer;
 
@@ -168,7 +167,7 @@ namespace CryptoStopperUpdateService
             UpdateRequestBodyModel updateRequestBody = new UpdateRequestBodyModel()
             {
                 CurrentVersion = currentVersion,
-                DeviceUid = UpdateHelper.GetDeviceUid(),
+                DeviceUid = LicenseLocal.GetUniqueID(),
             };
 
             return await apiService.SendPostRequest(Settings.CHECK_UPDATE, updateRequestBody);
@@ -238,7 +237,7 @@ namespace CryptoStopperUpdateService
 
         private static string GetPackageFilePath(string downloadFolder, string version)
         {
-            var folder = Path.GetFullPath(downloadFolder).TrimEnd('\\');
+            var folder = Path.GetFullPath(downloadFolder).TrimEnd(Path.DirectorySeparatorChar);
             var packageFile = Path.GetFullPath(Path.Combine(folder, version + ".msi"));
             if (!string.Equals(Path.GetDirectoryName(packageFile), folder, StringComparison.OrdinalIgnoreCase))
             {
