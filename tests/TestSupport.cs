@@ -73,6 +73,69 @@ namespace Security.Tests
             return portal;
         }
 
+        /// <summary>
+        /// Replaces the service control stand-in's table of installed services with lines, and
+        /// gives back a restorer of the old table.
+        /// </summary>
+        public static IDisposable ServiceTable(params string[] lines)
+        {
+            string table = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ServiceControl", "services.table");
+            string[] old = File.Exists(table) ? File.ReadAllLines(table) : null;
+            Directory.CreateDirectory(Path.GetDirectoryName(table));
+            File.WriteAllLines(table, lines);
+            return new Restorer(() =>
+            {
+                if (old == null)
+                {
+                    File.Delete(table);
+                }
+                else
+                {
+                    File.WriteAllLines(table, old);
+                }
+            });
+        }
+
+        /// <summary>
+        /// A table entry of a fake service: its command starts a sleep whose pid goes to lockFile.
+        /// </summary>
+        public static string FakeService(string name, string lockFile)
+        {
+            return name + "|" + lockFile + "|sleep 60 & echo $! > " + lockFile;
+        }
+
+        /// <summary>
+        /// Whether the pid in a lock file lives; with end, it is ended.
+        /// </summary>
+        public static bool Runs(string lockFile, bool end = false)
+        {
+            int pid;
+            if (!int.TryParse(ReadAllOrEmpty(lockFile).Trim(), out pid) || !Directory.Exists("/proc/" + pid))
+            {
+                return false;
+            }
+            if (end)
+            {
+                Process.GetProcessById(pid).Kill();
+            }
+            return true;
+        }
+
+        private class Restorer : IDisposable
+        {
+            private readonly Action restore;
+
+            public Restorer(Action restore)
+            {
+                this.restore = restore;
+            }
+
+            public void Dispose()
+            {
+                restore();
+            }
+        }
+
         public static string ReadAllOrEmpty(string path)
         {
             try
