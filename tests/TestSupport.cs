@@ -110,7 +110,7 @@ namespace Security.Tests
         public static bool Runs(string lockFile, bool end = false)
         {
             int pid;
-            if (!int.TryParse(ReadAllOrEmpty(lockFile).Trim(), out pid) || !Directory.Exists("/proc/" + pid))
+            if (!int.TryParse(ReadAllOrEmpty(lockFile).Trim(), out pid) || !Alive(pid.ToString()))
             {
                 return false;
             }
@@ -119,6 +119,15 @@ namespace Security.Tests
                 Process.GetProcessById(pid).Kill();
             }
             return true;
+        }
+
+        /// <summary>
+        /// Whether a process lives: an ended one may stay a zombie until its new parent reaps it.
+        /// </summary>
+        public static bool Alive(string pid)
+        {
+            string stat = ReadAllOrEmpty("/proc/" + pid + "/stat");
+            return stat.Length > 0 && !stat.Substring(stat.LastIndexOf(')')).StartsWith(") Z");
         }
 
         private class Restorer : IDisposable

@@ -27,15 +27,14 @@ namespace Security.Tests
             {
                 pid = shell.StandardOutput.ReadLine();
             }
-            var watcher = new Thread(() => watch());
-            watcher.Start();
+            // The watcher never returns: it is left to run in the background.
+            new Thread(() => watch()) { IsBackground = true }.Start();
             try
             {
-                Assert.True(TestSupport.WaitUntil(() => !Directory.Exists("/proc/" + pid)));
+                Assert.True(TestSupport.WaitUntil(() => !TestSupport.Alive(pid)));
             }
             finally
             {
-                watcher.Abort();
                 Process.Start("kill", pid).WaitForExit();
             }
         }

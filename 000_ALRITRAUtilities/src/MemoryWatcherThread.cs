@@ -36,8 +36,9 @@ namespace ALRITRA.Utilities
         }
 
         /// <summary>
-        /// The processes of an executable: by process name and, under Mono, where a program is
-        /// named after the runtime, by the executable on its command line.
+        /// The processes of an executable: by process name (a path, at times, under Mono) and, under
+        /// Mono, where a managed program is named after the runtime, by the executable on its
+        /// command line.
         /// </summary>
         internal static Process[] ProcessesOf(string executableName)
         {
@@ -48,7 +49,7 @@ namespace ALRITRA.Utilities
         {
             try
             {
-                return process.ProcessName == executableName || File.ReadAllText("/proc/" + process.Id + "/cmdline").Split('\0').Any(argument => Path.GetFileName(argument) == executableName + ".exe");
+                return Path.GetFileName(process.ProcessName) == executableName || File.ReadAllText("/proc/" + process.Id + "/cmdline").Split('\0').Any(argument => Path.GetFileName(argument) == executableName + ".exe");
             }
             catch (Exception)
             {
