@@ -74,6 +74,21 @@ namespace Security.Tests
         }
 
         /// <summary>
+        /// Keeps what the programs log to the console until ReleaseConsole.
+        /// </summary>
+        public static StringWriter CaptureConsole()
+        {
+            var console = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(console));
+            return console;
+        }
+
+        public static void ReleaseConsole()
+        {
+            Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
+        }
+
+        /// <summary>
         /// Replaces the service control stand-in's table of installed services with lines, and
         /// gives back a restorer of the old table.
         /// </summary>

@@ -20,18 +20,17 @@ namespace Security.Tests
         private static readonly string DOWNLOAD_FOLDER = MAIN_FOLDER + "Downloadupdate\\";
         private readonly Process portal;
         private readonly string portalFolder;
-        private readonly StringWriter console = new StringWriter();
+        private readonly StringWriter console = TestSupport.CaptureConsole();
 
         public UpdateServiceTests()
         {
             portal = TestSupport.StartPortal(out portalFolder);
             Registry.SetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\CryptoStopper", "Version", "1.0.0");
-            Console.SetOut(TextWriter.Synchronized(console));
         }
 
         public void Dispose()
         {
-            Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
+            TestSupport.ReleaseConsole();
             Settings.saveSetting("update", null);
             portal.Kill();
         }

@@ -33,7 +33,7 @@ namespace ALRITRA.Utilities
         /// </summary>
         public static void ActivateKey(string key, string deviceId, string hostName)
         {
-            JObject answer = JObject.Parse(PortalConnector.Post("/api/license/activate", new { Key = key, DeviceUid = deviceId, HostName = hostName }));
+            JObject answer = JObject.Parse(PortalConnector.Post(Settings.BASE_URL + "/api/license/activate", new { Key = key, DeviceUid = deviceId, HostName = hostName }));
             if (answer.Value<bool?>("status") != true)
             {
                 throw new InvalidOperationException("License activation refused: " + answer.Value<string>("message"));

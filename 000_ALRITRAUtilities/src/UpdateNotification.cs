@@ -36,7 +36,7 @@ namespace ALRITRA.Utilities
         {
             try
             {
-                PortalConnector.Post("/api/update/notification", new { DeviceUid = LicenseLocal.GetUniqueID(), Status = status, CurrentVersion = newVersion, PreviousVersion = previousVersion, Message = message });
+                PortalConnector.Post(Settings.BASE_URL + "/api/update/notification", new { DeviceUid = LicenseLocal.GetUniqueID(), Status = status, CurrentVersion = newVersion, PreviousVersion = previousVersion, Message = message });
                 Logger.info("Upgrade " + status + " notification sent to portal");
                 return true;
             }

@@ -267,8 +267,8 @@ namespace ALRITRA.Service
                      attackDetectionThread = AttackDetection.Instance;
                     WeakReference reference = new WeakReference(attackDetectionThread);
 
-                    // Never exits, so the thread lives until the process ends; it is not a
-                    // background thread.
+                    // Never exits; as a background thread it ends with the process once the
+                    // service has stopped.
                     while (true)
                     {
                         Console.WriteLine("Detection thread status : "+ (reference.IsAlive? "Alive":"Inactive"));
@@ -281,6 +281,7 @@ namespace ALRITRA.Service
                     Logger.exception("Exception in starting attack detection from service", e);
                 }
             });
+            attackDetectionHolderThread.IsBackground = true;
             attackDetectionHolderThread.Start();
         }
 

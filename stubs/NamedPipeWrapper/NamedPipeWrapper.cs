@@ -85,7 +85,9 @@ namespace NamedPipeWrapper
             var buffer = new byte[count];
             for (int read = 0, got; read < count; read += got)
             {
-                if ((got = stream.Read(buffer, read, count - read)) == 0)
+                // Read asynchronously: Mono can't end a thread blocked in a pipe's read, and would
+                // wait for it when the process exits.
+                if ((got = stream.ReadAsync(buffer, read, count - read).Result) == 0)
                 {
                     return null;
                 }
