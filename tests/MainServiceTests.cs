@@ -38,6 +38,7 @@ namespace Security.Tests
             TestSupport.ReleaseConsole();
             table.Dispose();
             portal.Kill();
+            Directory.Delete(portalFolder, true);
         }
 
         private string PortalRequests()

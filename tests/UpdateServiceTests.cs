@@ -33,6 +33,7 @@ namespace Security.Tests
             TestSupport.ReleaseConsole();
             Settings.saveSetting("update", null);
             portal.Kill();
+            Directory.Delete(portalFolder, true);
         }
 
         private string PortalRequests()
