@@ -17,6 +17,7 @@ namespace ALRITRA.Utilities
         // Named so that they come first in a folder, where ransomware begins.
         private static readonly string[] BAIT_FILE_NAMES = { "!000_Budget.xlsx", "!001_Contracts.docx", "!002_Scans.pdf" };
         private static readonly object tableLock = new object();
+        private static Dictionary<string, string> baitFiles;
 
         public static bool IsBaitFile(string path)
         {
@@ -113,7 +114,11 @@ namespace ALRITRA.Utilities
 
         private static Dictionary<string, string> load()
         {
-            return File.Exists(FILES_FILE) ? File.ReadAllLines(FILES_FILE).Select(line => line.Split('|')).Where(fields => fields.Length == 2).ToDictionary(fields => fields[0], fields => fields[1]) : new Dictionary<string, string>();
+            if (baitFiles == null)
+            {
+                baitFiles = File.Exists(FILES_FILE) ? File.ReadAllLines(FILES_FILE).Select(line => line.Split('|')).Where(fields => fields.Length == 2).ToDictionary(fields => fields[0], fields => fields[1]) : new Dictionary<string, string>();
+            }
+            return baitFiles;
         }
 
         private static void save(Dictionary<string, string> table)
