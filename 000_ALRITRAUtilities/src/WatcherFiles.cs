@@ -55,7 +55,7 @@ namespace ALRITRA.Utilities
                 }
                 foreach (string path in folders.Where(Directory.Exists).SelectMany(folder => BAIT_FILE_NAMES.Select(name => Path.Combine(folder, name))))
                 {
-                    if (!File.Exists(path) || hashOf(File.ReadAllBytes(path)) != hashOf(contentOf(path)))
+                    if (!IsIntact(path))
                     {
                         write(table, path);
                         Logger.info("Bait file repaired: " + path);
