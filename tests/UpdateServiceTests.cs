@@ -88,5 +88,20 @@ namespace Security.Tests
             Assert.Equal("new package", File.ReadAllText(package));
             Assert.Contains("Command: msiexec.exe /i \"" + package + "\" /qn /norestart", File.ReadAllText(task));
         }
+
+        [Fact]
+        public void AFailedDownloadSchedulesNoInstallAndAFailedCheckReachesTheCaller()
+        {
+            string task = Path.Combine(TaskService.TasksFolder, "Update Valtarix");
+            File.Delete(task);
+            // Listed by the portal, but not served: the download gets a 404.
+            Process.Start("ln", "-s missing " + Path.Combine(portalFolder, "1.3.0.msi")).WaitForExit();
+
+            new UpdateService().CheckUpdate().Wait();
+            Assert.False(File.Exists(task));
+
+            Settings.saveSetting("BASE_URL", "http://127.0.0.1:1");
+            Assert.ThrowsAny<Exception>(() => new UpdateService().CheckUpdate().Wait());
+        }
     }
 }

@@ -50,7 +50,7 @@ namespace CryptoStopperUpdateService
                     // Only check for updates while the license is still valid.
                     if(LicenseLocal.DaysRemaining(false) > 0)
                     {
-                        CheckUpdate();
+                        CheckUpdate().Wait();
                     }
                 }
                 else
@@ -76,7 +76,7 @@ namespace CryptoStopperUpdateService
         }
 
         //This indicates the updates that available in portal
-        public async void CheckUpdate()
+        public async Task CheckUpdate()
         {
            //Get the current installed version
             var installedVersion = InstalledVersion();
@@ -193,12 +193,13 @@ namespace CryptoStopperUpdateService
                 using (var web_Client = new WebClient())
                 {
                     web_Client.DownloadFile(url, packageFile);
-                    Logger.info("DOWNLOAD_FOLDER + version + \".msi\"");
+                    Logger.info(packageFile);
                 }
             }
             catch (Exception ex)
             {
-                String x = ex.Message;
+                Logger.exception("Error while downloading package", ex);
+                return;
             }
             Logger.info("Download Complete");
             Msiexecinstall(version);
