@@ -186,8 +186,9 @@ namespace Security.Tests
             }
             finally
             {
-                Process.Start("kill", File.ReadAllText(lockFile)).WaitForExit();
-                Assert.True(TestSupport.WaitUntil(() => !File.Exists(lockFile)));
+                string pid = File.ReadAllText(lockFile).Trim();
+                Process.Start("kill", pid).WaitForExit();
+                Assert.True(TestSupport.WaitUntil(() => !File.Exists(lockFile) && !TestSupport.Alive(pid)));
             }
         }
 

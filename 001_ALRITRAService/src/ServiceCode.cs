@@ -131,14 +131,13 @@ namespace ALRITRA.Service
             Logger.info("ALRITRA service starting stop prechecks.");
             websocketThreadMutex = false;
             TryStopDetection();
-            // Throws if initIntegrity never ran, since client is only assigned there; OnStop
-            // catches it, but the timers below are then left enabled.
-            client.Stop();
+            // After a failed start, what was never created is skipped.
+            client?.Stop();
             try
             {
-                _uninstallCheckTimer.Enabled = false;
-                _websockerTimer.Enabled = false;
-                _integrityTimer.Enabled = false;
+                _uninstallCheckTimer?.Stop();
+                _websockerTimer?.Stop();
+                _integrityTimer?.Stop();
                 
             }
             catch
