@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceProcess;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.IO;
@@ -122,7 +123,7 @@ namespace ALRITRA.DriverMessageQeueueService
                         string pathKey = ele.DevicePath + ":" + ele.ProcessId.ToString() + ":" + ele.type.ToString();
                         try
                         {
-                            pathCount[pathKey] += 1;
+                            pathCount.AddOrUpdate(pathKey, 1, (key, count) => count + 1);
                         }
                         catch
                         {
@@ -154,6 +155,7 @@ namespace ALRITRA.DriverMessageQeueueService
 
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void InitDriverBasedDetection()
         {
             if (!DRIVER_DETECTION)
@@ -185,6 +187,7 @@ namespace ALRITRA.DriverMessageQeueueService
         }
 
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void StopDriverBasedDetection()
         {
             driverActive = false;
@@ -192,6 +195,7 @@ namespace ALRITRA.DriverMessageQeueueService
             {
                 attackFilter.Abort();
                 consumerThread.Abort();
+                __statsCollections?.Abort();
                 Logger.info("Releasing blacklist as part of closure");
                 SetBlackListProcessId(new UInt64[] { });
                 CloseCommunicationPort();
@@ -242,8 +246,8 @@ namespace ALRITRA.DriverMessageQeueueService
             }
             else if (msg.type == MessageType.StartDriverFileAccessDetection)
             {
-                InitDriverBasedDetection();
                 DRIVER_DETECTION = true;
+                InitDriverBasedDetection();
             }                    
             else if (msg.type == MessageType.DriverBlackListUpdateFileAccess)
             {
@@ -312,9 +316,10 @@ namespace ALRITRA.DriverMessageQeueueService
                         batchStats.Add(" ------- Batch Stats Here ---  " + DateTime.Now.ToLocalTime() + " -------");
                         foreach (string path in pathCount.Keys)
                         {
-                            batchStats.Add(path + " :: " + pathCount[path]);
+                            Int32 count;
+                            if (pathCount.TryRemove(path, out count))
+                                batchStats.Add(path + " :: " + count);
                         }
-                        pathCount.Clear();
                         File.AppendAllLines(logPath, batchStats.ToArray());
                     }
                     catch { }
