@@ -35,6 +35,8 @@ namespace ALRITRA.Utilities
                 }
             };
             client.Start();
+            // A message pushed before the connection is made is dropped, so the first one waits.
+            client.WaitForConnection(5000);
             Logger.info("Filesystem message handler started");
         }
 

@@ -235,6 +235,11 @@ namespace NamedPipeWrapper
             connection?.PushMessage(message);
         }
 
+        public void WaitForConnection(int millisecondsTimeout)
+        {
+            SpinWait.SpinUntil(() => connection != null, millisecondsTimeout);
+        }
+
         private void Connect()
         {
             while (!stopped)
