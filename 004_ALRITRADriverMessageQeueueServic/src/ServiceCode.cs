@@ -121,14 +121,7 @@ namespace ALRITRA.DriverMessageQeueueService
 
                     if (isTraceEnabled) {
                         string pathKey = ele.DevicePath + ":" + ele.ProcessId.ToString() + ":" + ele.type.ToString();
-                        try
-                        {
-                            pathCount.AddOrUpdate(pathKey, 1, (key, count) => count + 1);
-                        }
-                        catch
-                        {
-                            pathCount[pathKey] = 1;
-                        }
+                        pathCount.AddOrUpdate(pathKey, 1, (key, count) => count + 1);
                     }
                     batchList.Add(ele);                    
                 }
