@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using ALRITRA.DriverMessageQeueueService;
+using ALRITRA.DriverMessageQueueService;
 using ALRITRA.Utilities;
 using NamedPipeWrapper;
 using Xunit;

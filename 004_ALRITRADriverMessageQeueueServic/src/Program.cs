@@ -2,7 +2,7 @@ using System;
 using System.ServiceProcess;
 using ALRITRA.Utilities;
 
-namespace ALRITRA.DriverMessageQeueueService
+namespace ALRITRA.DriverMessageQueueService
 {
     class Program
     {

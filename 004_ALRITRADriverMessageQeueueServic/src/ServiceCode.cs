@@ -11,7 +11,7 @@ using ALRITRA.Utilities;
 using NamedPipeWrapper;
 using System.Timers;
 
-namespace ALRITRA.DriverMessageQeueueService
+namespace ALRITRA.DriverMessageQueueService
 {
     /// <summary>
     ///  This class represents the main server for the application
