@@ -18,18 +18,18 @@ namespace ALRITRA.Service
     /// </summary>
     public class ServiceCode : ServiceBase
     {
-        Boolean intergrityMutex;
+        Boolean integrityMutex;
         Boolean websocketThreadMutex;
-        System.Threading.Thread signalRThread;
-        private Timer _integrityTimer, _websockerTimer, _uninstallCheckTimer;
+        Thread heartbeatThread;
+        private Timer _integrityTimer, _websocketTimer, _uninstallCheckTimer;
         private NamedPipeClient<CS_MessageBlock> client;
-        private static Thread _integritThread;
-        private static AttackDetection attackDetectionThread;
+        private static Thread _integrityThread;
+        private static AttackDetection attackDetection;
         private Thread attackDetectionHolderThread;
 
         public ServiceCode()
         {
-            intergrityMutex = false;
+            integrityMutex = false;
             // Only cleared on stop; the shown code never reads it.
             websocketThreadMutex = true;
         }
@@ -93,7 +93,7 @@ namespace ALRITRA.Service
             // Must run before anything that pushes messages, since it creates the pipe client used
             // by the integrity timer and by stopPrechecks.
             initIntegrity();
-            SetupCrytoSimTestFolder();
+            SetupCryptoSimTestFolder();
             startFileSystemMessageHandler();
             // init attack detection service
             startAttackDetection();
@@ -136,7 +136,7 @@ namespace ALRITRA.Service
             try
             {
                 _uninstallCheckTimer?.Stop();
-                _websockerTimer?.Stop();
+                _websocketTimer?.Stop();
                 _integrityTimer?.Stop();
                 
             }
@@ -179,11 +179,11 @@ namespace ALRITRA.Service
         {
             Logger.info("Initializing Websocket");
             Logger.info("Initilizing portal heatbeat check timer");
-            _websockerTimer = new Timer();
-            _websockerTimer.AutoReset = true;
-            _websockerTimer.Interval = Settings.WEBSOCKET_HEARTBEAT_INTERVAL;
-            _websockerTimer.Enabled = true;
-            _websockerTimer.Elapsed += _WebSocketTimer_Elapsed;
+            _websocketTimer = new Timer();
+            _websocketTimer.AutoReset = true;
+            _websocketTimer.Interval = Settings.WEBSOCKET_HEARTBEAT_INTERVAL;
+            _websocketTimer.Enabled = true;
+            _websocketTimer.Elapsed += _WebSocketTimer_Elapsed;
             Logger.info("heatbeat check timer initilized");
             SendHeartBeat();
             Logger.info("Sending first heartbeat check");
@@ -225,21 +225,21 @@ namespace ALRITRA.Service
             Logger.info("Starting Integrity check based on timer from service");
             // Only one integrity thread at a time; an overlapping tick is dropped rather than
             // queued.
-            if (_integritThread != null && _integritThread.IsAlive)
+            if (_integrityThread != null && _integrityThread.IsAlive)
             {
                 Logger.info("An integrity check is thread still active. Will try on next attempt");
                 return;
             }
 
-            Logger.info("Integrity mutex is " + intergrityMutex.ToString() + ", processing with Integrity check in new thread.");
-             _integritThread = new Thread(() =>
+            Logger.info("Integrity mutex is " + integrityMutex.ToString() + ", processing with Integrity check in new thread.");
+             _integrityThread = new Thread(() =>
             {
                 try
                 {
                     Exclusions.cleanUnwanted();
-                    intergrityMutex = true;
+                    integrityMutex = true;
                     IntegrityCheck.start(timerCall);
-                    intergrityMutex = false;
+                    integrityMutex = false;
                 }
                 catch (Exception e)
                 {
@@ -247,10 +247,10 @@ namespace ALRITRA.Service
                 }
                 finally
                 {
-                    intergrityMutex = false;
+                    integrityMutex = false;
                 }
             });
-            _integritThread.Start();
+            _integrityThread.Start();
             
         }
 
@@ -263,8 +263,8 @@ namespace ALRITRA.Service
                 {
                      // Touching the singleton is what starts detection; this thread then only
                      // keeps a status loop alive.
-                     attackDetectionThread = AttackDetection.Instance;
-                    WeakReference reference = new WeakReference(attackDetectionThread);
+                     attackDetection = AttackDetection.Instance;
+                    WeakReference reference = new WeakReference(attackDetection);
 
                     // Never exits; as a background thread it ends with the process once the
                     // service has stopped.
@@ -316,7 +316,7 @@ namespace ALRITRA.Service
             }
         }
       
-        private void SetupCrytoSimTestFolder()
+        private void SetupCryptoSimTestFolder()
         {
             if (!Directory.Exists(Settings.TEST_FOLDER))
             {
@@ -346,11 +346,11 @@ namespace ALRITRA.Service
             {
               // Every call starts a new thread, so a slow heartbeat can overlap the next tick; the
               // catch only covers thread creation, not failures inside SendHeartBeat.
-              signalRThread = new Thread(() =>
+              heartbeatThread = new Thread(() =>
                 {
                     PortalConnector.getInstance().SendHeartBeat();
                 });
-                signalRThread.Start();
+                heartbeatThread.Start();
                 }
             catch (Exception e)
             {

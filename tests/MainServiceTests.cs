@@ -246,7 +246,7 @@ namespace Security.Tests
                 TestSupport.Stop(service);
 
                 Assert.True(TestSupport.WaitUntil(() => received.Any(message => message.type == MessageType.StopDriverFileAccessDetection)));
-                foreach (string timer in new[] { "_integrityTimer", "_websockerTimer", "_uninstallCheckTimer" })
+                foreach (string timer in new[] { "_integrityTimer", "_websocketTimer", "_uninstallCheckTimer" })
                 {
                     Assert.False(((Timer)typeof(ServiceCode).GetField(timer, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(service)).Enabled);
                 }
