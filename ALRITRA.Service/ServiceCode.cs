@@ -84,8 +84,7 @@ namespace ALRITRA.Service
             CheckAndActivateSystemFromBin();
             // Passing true here and in the timer, but false in initIntegrity, selects a different
             // mode of the day count.
-            int remaning = LicenseLocal.DaysRemaining(true);
-            Logger.info(string.Format("License valid. {0} days remaining", remaning));
+            Logger.info(string.Format("License valid. {0} days remaining", LicenseLocal.DaysRemaining(true)));
             // Sends First Heartbeat
             InitPortalConnection();
 
@@ -289,9 +288,8 @@ namespace ALRITRA.Service
             new Thread(() => {
                 try
                 {
-                    // Reading Instance is enough to create and start the handler; the local is
-                    // never used.
-                    FileSystemMessageHandler fileSystemMessages = FileSystemMessageHandler.Instance;
+                    // Reading Instance is enough to create and start the handler.
+                    _ = FileSystemMessageHandler.Instance;
                 }
                 catch (Exception e)
                 {
