@@ -30,7 +30,7 @@ namespace ALRITRA.Service
         public ServiceCode()
         {
             integrityMutex = false;
-            // Only cleared on stop; the shown code never reads it.
+            // Only cleared on stop; nothing reads it.
             websocketThreadMutex = true;
         }
        
