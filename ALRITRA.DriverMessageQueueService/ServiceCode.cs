@@ -32,7 +32,7 @@ namespace ALRITRA.DriverMessageQueueService
         }
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate bool driverCallback(UInt64 processId, [MarshalAs(UnmanagedType.LPWStr)] String FileNameString, [MarshalAs(UnmanagedType.LPWStr)] String ReanmedFile, IRPTypes IRPType, [MarshalAs(UnmanagedType.LPWStr)] String sessionId);
+        private delegate bool driverCallback(UInt64 processId, [MarshalAs(UnmanagedType.LPWStr)] String FileNameString, [MarshalAs(UnmanagedType.LPWStr)] String RenamedFile, IRPTypes IRPType, [MarshalAs(UnmanagedType.LPWStr)] String sessionId);
         private driverCallback _driverDllCallback;
 
         public const string FileDriverDllPath = @"DriverFileAccess.dll";
@@ -91,14 +91,14 @@ namespace ALRITRA.DriverMessageQueueService
             }
         }
 
-        bool CallbackFunction(UInt64 processId, [MarshalAs(UnmanagedType.LPWStr)] String FileNameString, [MarshalAs(UnmanagedType.LPWStr)] String ReanmedFile, IRPTypes IRPType,[MarshalAs(UnmanagedType.LPWStr)] String sessionId)
+        bool CallbackFunction(UInt64 processId, [MarshalAs(UnmanagedType.LPWStr)] String FileNameString, [MarshalAs(UnmanagedType.LPWStr)] String RenamedFile, IRPTypes IRPType,[MarshalAs(UnmanagedType.LPWStr)] String sessionId)
         {
 
             commonQueue.Enqueue(new DriverEvent
             {
                 DevicePath = FileNameString,
                 ProcessId = processId,
-                RenamedPath = ReanmedFile,
+                RenamedPath = RenamedFile,
                 SessionId = sessionId,
                 type = IRPType,
 
@@ -188,7 +188,7 @@ namespace ALRITRA.DriverMessageQueueService
             {
                 attackFilter.Abort();
                 consumerThread.Abort();
-                __statsCollections?.Abort();
+                statsCollectionThread?.Abort();
                 Logger.info("Releasing blacklist as part of closure");
                 SetBlackListProcessId(new UInt64[] { });
                 CloseCommunicationPort();
@@ -287,7 +287,7 @@ namespace ALRITRA.DriverMessageQueueService
 
         static bool isTraceEnabled = false;
         // For stats collection
-        private static System.Threading.Thread __statsCollections;
+        private static Thread statsCollectionThread;
         static ConcurrentDictionary<string, Int32> pathCount = new ConcurrentDictionary<string, Int32>();
 
         private void InitStatsCollection()
@@ -300,7 +300,7 @@ namespace ALRITRA.DriverMessageQueueService
             Logger.info("Driver Trace logging enabled.");
             isTraceEnabled = true;
             string logPath = Path.Combine(Settings.SYSTEM_LOG_FOLDER, @"driver_trace.log");
-            __statsCollections = new System.Threading.Thread(() => {
+            statsCollectionThread = new Thread(() => {
                 while (true)
                 {
                     try
@@ -319,7 +319,7 @@ namespace ALRITRA.DriverMessageQueueService
                     Thread.Sleep(1000);
                 }
             });
-            __statsCollections.Start();
+            statsCollectionThread.Start();
         }
 
 }//end of class
