@@ -190,9 +190,9 @@ namespace CryptoStopperUpdateService
             try
             {
                 var packageFile = GetPackageFilePath(DOWNLOAD_FOLDER, version);
-                using (var web_Client = new WebClient())
+                using (var webClient = new WebClient())
                 {
-                    web_Client.DownloadFile(url, packageFile);
+                    webClient.DownloadFile(url, packageFile);
                     Logger.info(packageFile);
                 }
             }
@@ -225,8 +225,7 @@ namespace CryptoStopperUpdateService
                 }
                 var msiFile = GetPackageFilePath(DOWNLOAD_FOLDER, version);
                 var txtfile = mainFolder + "Update.txt";
-                var txtcontent = version;
-                File.WriteAllText(txtfile, txtcontent);
+                File.WriteAllText(txtfile, version);
                 InitialSetup.setFileAccess(txtfile);
                 scheduleTaskForInstallation("/i \"" + msiFile + "\" /qn /norestart /L*V \"" + Settings.SYSTEM_LOG_FOLDER + "lastUpdater-" + UnixTimeNow() + ".log\" CSUPGRADING=1");
             }
@@ -252,7 +251,7 @@ namespace CryptoStopperUpdateService
             var version = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\CryptoStopper", "Version", null);
             if(version == null)
             {
-                version = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432Node\\CryptoStopper", "Version", null); ;
+                version = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432Node\\CryptoStopper", "Version", null);
             }
             return version;
             
@@ -263,7 +262,7 @@ namespace CryptoStopperUpdateService
             var path = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\CryptoStopper", "Path", null);
             if (path == null)
             {
-                path = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432Node\\CryptoStopper", "Path", null); ;
+                path = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432Node\\CryptoStopper", "Path", null);
             }
             return path;
         }
