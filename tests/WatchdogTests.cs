@@ -63,14 +63,18 @@ namespace Security.Tests
         [Fact]
         public void StopAbortsTheWatcherThreads()
         {
-            var watchdog = new ServiceMain();
-            TestSupport.Start(watchdog);
-            var threads = (List<Thread>)typeof(ServiceMain).GetField("WatcherThreads", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(watchdog);
-            Assert.True(threads.Count > 0 && threads.All(thread => thread.IsAlive));
+            // An empty table: the services of this machine's table stay as they are.
+            using (TestSupport.ServiceTable())
+            {
+                var watchdog = new ServiceMain();
+                TestSupport.Start(watchdog);
+                var threads = (List<Thread>)typeof(ServiceMain).GetField("WatcherThreads", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(watchdog);
+                Assert.True(threads.Count > 0 && threads.All(thread => thread.IsAlive));
 
-            TestSupport.Stop(watchdog);
+                TestSupport.Stop(watchdog);
 
-            Assert.True(TestSupport.WaitUntil(() => threads.All(thread => !thread.IsAlive)));
+                Assert.True(TestSupport.WaitUntil(() => threads.All(thread => !thread.IsAlive)));
+            }
         }
 
         [Fact]
